@@ -284,7 +284,7 @@ namespace CharacterThemeSelector
         private void OnDestroy()
         {
             // Removes only the patches made under this plugin's Harmony id.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 
