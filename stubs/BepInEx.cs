@@ -52,7 +52,7 @@ namespace BepInEx
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         public PluginInfo Info { get; }
@@ -92,7 +92,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> _stored = new Dictionary<string, string>();
         private readonly List<string[]> _bound = new List<string[]>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             _path = configPath;
             if (!File.Exists(configPath)) return;

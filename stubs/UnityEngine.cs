@@ -239,28 +239,21 @@ namespace UnityEngine.Networking
         /// </summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            byte[] data;
             try
             {
-                data = File.ReadAllBytes(new Uri(_uri).LocalPath);
+                byte[] data = File.ReadAllBytes(new Uri(_uri).LocalPath);
+                bool id3 = data.Length >= 3 && data[0] == 'I' && data[1] == 'D' && data[2] == '3';
+                bool frameSync = data.Length >= 2 && data[0] == 0xFF && (data[1] & 0xE0) == 0xE0;
+                result = id3 || frameSync ? Result.Success : Result.DataProcessingError;
+                if (result == Result.Success)
+                    Clip = new AudioClip();
+                else
+                    error = "No MPEG audio in " + _uri;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 result = Result.ConnectionError;
                 error = e.Message;
-                return new UnityWebRequestAsyncOperation { isDone = true };
-            }
-            bool id3 = data.Length >= 3 && data[0] == 'I' && data[1] == 'D' && data[2] == '3';
-            bool frameSync = data.Length >= 2 && data[0] == 0xFF && (data[1] & 0xE0) == 0xE0;
-            if (id3 || frameSync)
-            {
-                result = Result.Success;
-                Clip = new AudioClip();
-            }
-            else
-            {
-                result = Result.DataProcessingError;
-                error = "No MPEG audio in " + _uri;
             }
             return new UnityWebRequestAsyncOperation { isDone = true };
         }
