@@ -343,11 +343,21 @@ namespace CharacterThemeSelector
     [HarmonyPatch(typeof(bigEnabler), "FixedUpdate")]
     internal static class MatchSelectionPatch
     {
+        // Set once the match is chosen, and cleared when the condition stops holding.
+        private static bool _chosen;
+
         private static void Prefix(bigEnabler __instance)
         {
-            // The prefix runs before each FixedUpdate where the condition holds. Instance is
-            // checked because the patch can run before Awake sets it or after the plugin is gone.
-            if (!__instance.doEnable || __instance.timer <= 10 || Plugin.Instance == null) return;
+            // The prefix runs before each FixedUpdate, but the match is chosen only on the first one
+            // where the condition holds. Instance is checked because the patch can run before Awake
+            // sets it or after the plugin is gone.
+            if (!__instance.doEnable || __instance.timer <= 10)
+            {
+                _chosen = false;
+                return;
+            }
+            if (_chosen || Plugin.Instance == null) return;
+            _chosen = true;
             Plugin.Instance.SelectMatch(CharacterId(__instance.p1asset), CharacterId(__instance.p2asset));
         }
 

@@ -10,16 +10,12 @@ public class bigEnabler : MonoBehaviour
     public GameObject p2asset;
 
     /// <summary>
-    /// While doEnable is set, counts timer up by one a tick; once it is past 10 the match starts and
-    /// doEnable is cleared.
+    /// While doEnable is set, counts timer up by one a tick; the match starts once it is past 10, and
+    /// doEnable stays set until the next match re-arms the timer.
     /// </summary>
     private void FixedUpdate()
     {
-        if (!doEnable) return;
-        if (timer > 10)
-            doEnable = false;
-        else
-            timer += 1;
+        if (doEnable) timer += 1;
     }
 }
 

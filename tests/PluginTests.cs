@@ -103,6 +103,7 @@ public class PluginTests
         Host host = game.Start();
         Assert.Equal("Teddy", Match(host, "Nobody", "RoboTeddy"));
         Assert.True(host.Music.loop && host.Music.isPlaying);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(game.Log, "Match theme selection"));
         Assert.Equal("Game music", Match(host, "Custom", "Nobody"));
         Assert.True(host.Music.isPlaying);
     }
