@@ -76,8 +76,7 @@ namespace CharacterThemeSelector
             BuildThemePathIndex();
             foreach (ThemeFile entry in ThemeFiles.All)
                 yield return LoadTheme(entry);
-            // 11 is the number of entries in ThemeFiles.All.
-            Logger.LogInfo("Loaded " + _clips.Count + "/11 character themes.");
+            Logger.LogInfo("Loaded " + _clips.Count + "/" + ThemeFiles.All.Length + " character themes.");
             TryApply();
         }
 
