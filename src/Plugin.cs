@@ -187,7 +187,7 @@ namespace CharacterThemeSelector
             if (((p1Lincoln && p2Jfk) || (p2Lincoln && p1Jfk)) && _enableLincolnVsJfk.Value) return Theme.LincolnVsJfk;
             if (p1Jfk && p2Jfk && _enableJfkMirror.Value) return Theme.JfkMirror;
             if (p1Trump && p2Trump && _enableTrumpMirror.Value) return Theme.TrumpMirror;
-            if ((p1Lincoln || p2Lincoln))
+            if (p1Lincoln || p2Lincoln)
             {
                 // The percent setting becomes a fraction for Random.value, so 5 becomes 0.05,
                 // about one normal Lincoln match in twenty. The clamp keeps it within 0..1 even if
