@@ -159,8 +159,7 @@ namespace CharacterThemeSelector
             foreach (string path in fixedCandidates)
                 if (File.Exists(path))
                     return path;
-            string indexedPath;
-            return _themePaths != null && _themePaths.TryGetValue(fileName, out indexedPath) ? indexedPath : null;
+            return _themePaths != null && _themePaths.TryGetValue(fileName, out string indexedPath) ? indexedPath : null;
         }
 
         internal void SelectMatch(string p1, string p2)
